@@ -166,3 +166,22 @@ internal static class DriveService
         public bool IsUsb { get; set; }
     }
 }
+
+/// <summary>
+/// One listed drive as GetVolumes reports it; sizes are in GiB with one decimal.
+/// </summary>
+internal sealed class VolumeInfo
+{
+    public string DriveLetter { get; init; } = "";
+    public string Label { get; init; } = "";
+    public string FileSystem { get; init; } = "";
+    public string DriveTypeText { get; init; } = "";
+    public double? SizeGb { get; init; }
+    public double? FreeGb { get; init; }
+    public int? DiskIndex { get; init; }
+    public string DiskModel { get; init; } = "";
+    public string InterfaceType { get; init; } = "";
+    public bool IsUsb { get; init; }
+    public bool IsRemovable { get; init; }
+    public bool IsSystem { get; init; }
+}

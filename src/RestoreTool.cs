@@ -51,3 +51,14 @@ internal static class RestoreTool
         catch (Exception ex) { RuntimeSafety.Diagnostic(ex.ToString()); MessageBox.Show(RuntimeSafety.Context(RuntimeSafety.Describe(ex)), "USB-Auswerfen"); return 1; }
     }
 }
+
+/// <summary>
+/// net48's FolderBrowserDialog has no InitialDirectory; the folder it opens in is SelectedPath.
+/// </summary>
+internal static class FolderBrowserDialogExtensions
+{
+    extension(FolderBrowserDialog dialog)
+    {
+        public string InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value; }
+    }
+}
