@@ -23,13 +23,14 @@ internal sealed class MainForm : Form
     private readonly FlowLayoutPanel buttons = new() { Dock = DockStyle.Top, AutoSize = true };
     private readonly DriveGrid grid = new() { Name = "Drives" };
     private readonly SplitContainer split = new() { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
-    private readonly ListView blockerList = new() { Name = "BlockerList", View = View.Details, FullRowSelect = true, Dock = DockStyle.Top, Height = 150 };
+    private readonly ListView blockerList = new() { Name = "BlockerList", View = View.Details, FullRowSelect = true, Dock = DockStyle.Left, Width = 460 };
     private readonly TextBox log = new() { Name = "Log", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill };
     private readonly WorkProgress progress = new() { Dock = DockStyle.Bottom, Height = 24, Visible = false };
     private readonly ToolStripStatusLabel status = new();
     private readonly ToolTip tips = new();
     private readonly MenuStrip menu = new();
-    private readonly ToolStripMenuItem help = new(), openHelp = new(), info = new(), restore = new(), language = new(), german = new(), english = new(), export = new();
+    private readonly ToolStripMenuItem help = new() { Name = "MenuHelp" }, openHelp = new() { Name = "MenuOpenHelp" }, info = new() { Name = "MenuInfo" }, restore = new() { Name = "Restore" },
+        language = new() { Name = "MenuLanguage" }, german = new() { Name = "LanguageGerman" }, english = new() { Name = "LanguageEnglish" }, export = new() { Name = "Export" };
     private readonly System.Windows.Forms.Timer tempCheck = new() { Interval = 60_000 };
 
     internal MainForm(AppSettings settings, Localizer localizer)
