@@ -36,7 +36,9 @@ internal static class Harness
         {
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
             {
-                seen.Add(form.Text + "\n" + string.Join("\n", Texts(form)));
+                // Mono's message box draws its text itself and keeps it in a field of its own.
+                var fields = form.GetType().GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(form) as string);
+                seen.Add(form.Text + "\n" + string.Join("\n", Texts(form).Concat(fields)));
                 form.Close();
             }
         };
