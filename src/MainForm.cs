@@ -22,7 +22,7 @@ internal sealed class MainForm : Form
     private readonly Dictionary<string, ButtonBase> inputs = new();
     private readonly FlowLayoutPanel buttons = new() { Dock = DockStyle.Top, AutoSize = true };
     private readonly DriveGrid grid = new() { Name = "Drives" };
-    private readonly SplitContainer split = new() { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
+    private readonly SplitContainer split = new() { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, FixedPanel = FixedPanel.Panel1 };
     private readonly ListView blockerList = new() { Name = "BlockerList", View = View.Details, FullRowSelect = true, Dock = DockStyle.Left, Width = 460 };
     private readonly TextBox log = new() { Name = "Log", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill };
     private readonly WorkProgress progress = new() { Dock = DockStyle.Bottom, Height = 24, Visible = false };
@@ -182,6 +182,7 @@ internal sealed class MainForm : Form
         english.Checked = !l.IsGerman;
         export.Text = RuntimeSafety.T("Exportieren...", "Export...");
         for (int i = 0; i < Columns.Length; i++) grid.SetHeader(i, l.T(Columns[i]));
+        grid.Invalidate();
         menu.Items.RemoveAt(2);
         menu.Items.Insert(2, grid.ViewMenu());
         string[] listHeaders = { l.T("ColDrive"), l.T("ColName"), "PID", l.T("ColType"), RuntimeSafety.T("Quelle", "Source"), RuntimeSafety.T("Pfad", "Path") };

@@ -230,6 +230,7 @@ public sealed class MainFormTests : IDisposable
         Grid(form).Columns[3].Visible = false;
         Grid(form).Columns[1].Width = 170;
         Grid(form).Columns[2].DisplayIndex = 0;
+        Descendants(form).OfType<SplitContainer>().Single().SplitterDistance = 210;
         var order = Grid(form).Columns.Cast<DataGridViewColumn>().Select(c => c.DisplayIndex).ToArray();
         form.Size = new Size(900, 700);
         form.Close();
@@ -246,5 +247,6 @@ public sealed class MainFormTests : IDisposable
         Assert.False(Grid(again).Columns[3].Visible);
         Assert.Equal(170, Grid(again).Columns[1].Width);
         Assert.Equal(new Size(900, 700), again.Size);
+        Assert.Equal(210, Descendants(again).OfType<SplitContainer>().Single().SplitterDistance);
     }
 }

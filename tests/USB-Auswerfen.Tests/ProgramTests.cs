@@ -55,6 +55,23 @@ public class ProgramTests
         }
     }
 
+    [Fact]
+    public void ASecondInstanceEndsWithoutAWindow()
+    {
+        using var held = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var owner = new Thread(() => { using var guard = InstanceGuard.Acquire(@"Local\USB-Auswerfen", 0); held.Set(); release.Wait(); }) { IsBackground = true };
+        owner.Start();
+        held.Wait();
+        int code = -1;
+        var second = new Thread(() => code = Program.Main(Array.Empty<string>())) { IsBackground = true };
+        second.Start();
+        try { Assert.True(second.Join(10000)); }
+        finally { release.Set(); }
+        Assert.Equal(0, code);
+        Assert.Empty(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>());
+    }
+
     [Theory]
     [InlineData(0, "Exit codes", "--help")]
     [InlineData(1, "Could not read drive list", "--list")]

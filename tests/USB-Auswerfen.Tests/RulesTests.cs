@@ -89,9 +89,13 @@ public class RulesTests : IDisposable
     {
         new AppSettings { Language = "en" }.Save();
         RuntimeSafety.Diagnostic("report test entry");
-        File.WriteAllText(Path.Combine(Storage.Home, "installation-id.txt"), Guid.NewGuid().ToString());
+        string identity = Path.Combine(Storage.Home, "installation-id.txt");
+        bool made = !File.Exists(identity);
+        if (made) File.WriteAllText(identity, Guid.NewGuid().ToString());
         var reported = new List<int>();
-        string draft = ErrorReports.Create("Protokoll äöü", new SyncProgress(reported.Add), folder);
+        string draft;
+        try { draft = ErrorReports.Create("Protokoll äöü", new SyncProgress(reported.Add), folder); }
+        finally { if (made) File.Delete(identity); }
         using var zip = ZipFile.OpenRead(Path.ChangeExtension(draft, ".zip"));
         Assert.Equal(new[] { "logs/diagnose.log", "protokoll.txt", "settings.json" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
         using (var reader = new StreamReader(zip.GetEntry("protokoll.txt")!.Open(), Encoding.UTF8)) Assert.Equal("Protokoll äöü", reader.ReadToEnd());
