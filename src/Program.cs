@@ -79,7 +79,8 @@ internal static class Program
             try
             {
                 var volumes = DriveService.GetVolumes(options.IncludeAll);
-                Console.Write(TableExport.Delimited(MainForm.Columns.Select(l.T), volumes.Select(v => MainForm.Cells(v, l, "").Select(c => Convert.ToString(c) ?? "").ToArray()), '\t'));
+                Console.WriteLine(string.Join("\t", MainForm.Columns.Select(l.T)));
+                foreach (var volume in volumes) Console.WriteLine(string.Join("\t", MainForm.Cells(volume, l, "")));
                 Console.WriteLine(l.F("DriveListUpdated", volumes.Count));
             }
             catch (Exception ex) { result = Fail(l, "DriveListFailed", ex); }
