@@ -267,7 +267,7 @@ internal sealed class MainForm : Form
             if (clear) blockerList.Items.Clear();
             foreach (var b in found) blockerList.Items.Add(new ListViewItem(new[] { drive, b.Name, b.ProcessId.ToString(), b.ApplicationType, b.Source, b.Path }));
             foreach (DataGridViewRow row in grid.Rows)
-                if (row.Cells[0].Value as string == drive) row.Cells[Columns.Length - 1].Value = found.Count == 0 ? l.T("NoBlockersShort") : Names(found, ", ");
+                if (row.Cells[0].Value as string == drive) row.Cells[Columns.Length - 1].Value = found.Count == 0 ? l.T("NoBlockersShort") : Names(found);
             foreach (var line in Program.BlockerLines(l, found, "NoBlockers", out _)) Log(line);
             return found;
         }
@@ -278,7 +278,7 @@ internal sealed class MainForm : Form
         }
     }
 
-    private static string Names(IEnumerable<BlockerInfo> blockers, string separator) => string.Join(separator, blockers.Select(b => b.Name).Distinct());
+    private static string Names(IEnumerable<BlockerInfo> blockers) => string.Join(", ", blockers.Select(b => b.Name).Distinct());
 
     private async Task ScanAll()
     {
@@ -344,7 +344,7 @@ internal sealed class MainForm : Form
             if (checkBlockers && Check("OnlyEjectWithoutBlockers").Checked)
             {
                 if (await Scan(drive, true) is not { } found) return;
-                if (found.Count > 0) { Log(l.F("EjectPreventedBlockers", drive, Names(found, ", "))); return; }
+                if (found.Count > 0) { Log(l.F("EjectPreventedBlockers", drive, Names(found))); return; }
             }
             if (await Task.Run(() => ShellDriveActions.Eject(drive)))
             {
