@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace UsbAuswerfen;
 
 internal static class Program
@@ -13,7 +15,17 @@ internal static class Program
     internal static int Main(string[] args)
     {
         if (args.Length == 2 && args[0] == "--self-test") return SelfTests.Run(args[1]);
-        if (args.Length == 4 && args[0] == "--restore-install") return RestoreTool.Restore(args[1], args[2], int.Parse(args[3]));
+        if (args.Length == 4 && args[0] == "--restore-install")
+        {
+            // The helper is a copy of the program outside the installation folder: its libraries
+            // come from that folder, read into memory so that the restore can overwrite them.
+            AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+            {
+                string library = Path.Combine(args[2], new AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(library) ? Assembly.Load(File.ReadAllBytes(library)) : null;
+            };
+            return RestoreTool.Restore(args[1], args[2], int.Parse(args[3]));
+        }
         bool handoff = args.Length == 2 && args[0] == "--elevated-handoff";
         if (!handoff)
         {

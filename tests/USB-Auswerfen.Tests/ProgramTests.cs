@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 using Xunit;
 
@@ -25,33 +26,50 @@ public class ProgramTests
         finally { Directory.Delete(folder, true); }
     }
 
+    /// <summary>
+    /// The helper runs as a copy of the program, alone in its folder, as RestoreTool.Offer starts
+    /// it: it loads the program's libraries from the installation folder and refuses a backup
+    /// changed after it was made, leaving the installation as it was.
+    /// </summary>
     [Fact]
-    public void RestoreHelperRefusesABackupChangedAfterItWasMadeAndLeavesTheTarget()
+    public void RestoreHelperCopyLoadsTheLibrariesAndRefusesAChangedBackup()
     {
-        string work = Path.Combine(Path.GetTempPath(), "usb-restore-" + Guid.NewGuid().ToString("N"));
-        string source = Path.Combine(work, "install"), target = Path.Combine(work, "target");
-        string backup = Path.Combine(RestoreTool.BackupRoot, "test-" + Guid.NewGuid().ToString("N"));
+        string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "usb-restore-" + Guid.NewGuid().ToString("N"))).FullName;
+        string home = Path.Combine(work, "home"), install = Path.Combine(work, "install"), helper = Path.Combine(work, "helper", "restore-helper.exe");
+        string backup = Path.Combine(home, "installer-backups", "USB-Auswerfen", "2026.11.1.1");
+        var files = Directory.GetFiles(AppContext.BaseDirectory).Where(f => f.EndsWith(".dll") || Path.GetFileName(f).StartsWith("USB-Auswerfen.exe")).ToList();
+        Directory.CreateDirectory(install);
+        foreach (var file in files) File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
+        Directory.CreateDirectory(Path.GetDirectoryName(helper)!);
+        File.Copy(typeof(Program).Assembly.Location, helper);
+        Directory.CreateDirectory(Path.Combine(work, "earlier"));
+        File.WriteAllText(Path.Combine(work, "earlier", "USB-Auswerfen.exe"), "earlier version");
+        VerifiedBackup.CopyTree(Path.Combine(work, "earlier"), backup);
+        File.WriteAllText(Path.Combine(backup, "USB-Auswerfen.exe"), "changed");
+
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        var start = new ProcessStartInfo(mono ? "mono" : helper, $"{(mono ? $"\"{helper}\" " : "")}--restore-install \"{backup}\" \"{install}\" {Process.GetCurrentProcess().Id}") { UseShellExecute = false };
+        start.EnvironmentVariables["HOME"] = home;
+        start.EnvironmentVariables.Remove("XDG_DATA_HOME");
+        using var child = Process.Start(start)!;
         try
         {
-            Directory.CreateDirectory(Path.Combine(source, "lib"));
-            File.WriteAllText(Path.Combine(source, "lib", "app.dll"), "version 1");
-            Directory.CreateDirectory(target);
-            File.WriteAllText(Path.Combine(target, "current.txt"), "version 2");
-            VerifiedBackup.CopyTree(source, backup);
-            File.WriteAllText(Path.Combine(backup, "lib", "app.dll"), "tampered");
-
-            int code = 0;
-            var dialogs = Harness.ClosingModals(() => code = Program.Main(new[] { "--restore-install", backup, target, System.Diagnostics.Process.GetCurrentProcess().Id.ToString() }));
-
-            Assert.Equal(1, code);
-            Assert.Single(dialogs);
-            Assert.Equal(new[] { "current.txt" }, Directory.GetFileSystemEntries(target).Select(Path.GetFileName));
-            Assert.Equal("version 2", File.ReadAllText(Path.Combine(target, "current.txt")));
+            string log = "";
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (!log.Contains("Backup no longer matches its verification record.") && DateTime.UtcNow < until && !child.HasExited)
+            {
+                Thread.Sleep(200);
+                log = string.Concat(Directory.Exists(home) ? Directory.GetFiles(home, "diagnose.log", SearchOption.AllDirectories).Select(File.ReadAllText) : Array.Empty<string>());
+            }
+            Assert.Contains("Backup no longer matches its verification record.", log);
+            Assert.Equal(files.Select(Path.GetFileName).OrderBy(n => n), Directory.GetFiles(install).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.All(files, f => Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(Path.Combine(install, Path.GetFileName(f)))));
         }
         finally
         {
-            if (Directory.Exists(work)) Directory.Delete(work, true);
-            if (Directory.Exists(backup)) Directory.Delete(backup, true);
+            if (!child.HasExited) child.Kill();
+            child.WaitForExit();
+            Directory.Delete(work, true);
         }
     }
 
