@@ -45,8 +45,8 @@ internal static class RestoreTool
             // running after 30 seconds aborts the restore.
             try { using var old = Process.GetProcessById(parent); if (!old.WaitForExit(30000)) throw new IOException("App still running."); } catch (ArgumentException) { }
             // The current installation is copied to a timestamped rollback folder before the
-            // backup overwrites it.
-            string rollback = Path.Combine(BackupRoot, "backup-before-restore-" + DateTime.Now.ToString("yyyyMMdd-HHmmss")); VerifiedBackup.CopyTree(target, rollback); VerifiedBackup.CopyTree(backup, target); Process.Start(new ProcessStartInfo(Path.Combine(target, "USB-Auswerfen.exe")) { UseShellExecute = true }); return 0;
+            // backup overwrites it, and copied back when the overwrite fails partway.
+            string rollback = Path.Combine(BackupRoot, "backup-before-restore-" + DateTime.Now.ToString("yyyyMMdd-HHmmss")); VerifiedBackup.CopyTree(target, rollback); try { VerifiedBackup.CopyTree(backup, target); } catch { VerifiedBackup.CopyTree(rollback, target); throw; } Process.Start(new ProcessStartInfo(Path.Combine(target, "USB-Auswerfen.exe")) { UseShellExecute = true }); return 0;
         }
         catch (Exception ex) { RuntimeSafety.Diagnostic(ex.ToString()); MessageBox.Show(RuntimeSafety.Context(RuntimeSafety.Describe(ex)), "USB-Auswerfen"); return 1; }
     }

@@ -73,6 +73,39 @@ public class ProgramTests
         }
     }
 
+    /// <summary>
+    /// A locked file stops the copy of the backup partway; the files it had already overwritten
+    /// are copied back from the rollback folder.
+    /// </summary>
+    [Fact]
+    public void RestoreCopiesTheInstallationBackWhenTheBackupCannotBeCopiedOverIt()
+    {
+        string work = Path.Combine(Path.GetTempPath(), "usb-restore-" + Guid.NewGuid().ToString("N"));
+        string install = Path.Combine(work, "install"), earlier = Path.Combine(work, "earlier");
+        string backup = Path.Combine(RestoreTool.BackupRoot, "test-" + Guid.NewGuid().ToString("N"));
+        var before = Directory.Exists(RestoreTool.BackupRoot) ? Directory.GetDirectories(RestoreTool.BackupRoot) : Array.Empty<string>();
+        try
+        {
+            foreach (var (folder, text) in new[] { (install, "current"), (earlier, "earlier") })
+            {
+                Directory.CreateDirectory(Path.Combine(folder, "lib"));
+                File.WriteAllText(Path.Combine(folder, "USB-Auswerfen.exe"), text);
+                File.WriteAllText(Path.Combine(folder, "lib", "app.dll"), text);
+            }
+            VerifiedBackup.CopyTree(earlier, backup);
+            int code = 0;
+            using (new FileStream(Path.Combine(install, "lib", "app.dll"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                Harness.ClosingModals(() => code = Program.Main(new[] { "--restore-install", backup, install, int.MaxValue.ToString() }));
+            Assert.Equal(1, code);
+            Assert.Equal("current", File.ReadAllText(Path.Combine(install, "USB-Auswerfen.exe")));
+        }
+        finally
+        {
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            foreach (var folder in Directory.GetDirectories(RestoreTool.BackupRoot).Except(before)) Directory.Delete(folder, true);
+        }
+    }
+
     [Fact]
     public void ASecondInstanceEndsWithoutAWindow()
     {
