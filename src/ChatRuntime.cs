@@ -14,6 +14,7 @@ internal static class RuntimeSafety
 {
     private static string? alternateLog;
     private static bool logFallbackPending;
+    private static readonly object logLock = new();
     internal const string Chat = "USb Auswerfen";
 
     /// <summary>
@@ -37,11 +38,15 @@ internal static class RuntimeSafety
     {
         try
         {
-            string log = alternateLog ?? Path.Combine(Storage.Home, "logs", "diagnose.log"); Directory.CreateDirectory(Path.GetDirectoryName(log)!);
-            // Rotation keeps at most five old files beside the live log: .4 moves to .5 first, so
-            // each older file is overwritten before it is shifted.
-            if (File.Exists(log) && new FileInfo(log).Length > 1_048_576) { for (int i = 4; i >= 1; i--) if (File.Exists(log + "." + i)) File.Move(log + "." + i, log + "." + (i + 1), true); File.Move(log, log + ".1", true); }
-            File.AppendAllText(log, $"{Stamp} | chat={Chat} | {message}\r\n", Encoding.UTF8);
+            // Threads log one after another, so their appends do not conflict.
+            lock (logLock)
+            {
+                string log = alternateLog ?? Path.Combine(Storage.Home, "logs", "diagnose.log"); Directory.CreateDirectory(Path.GetDirectoryName(log)!);
+                // Rotation keeps at most five old files beside the live log: .4 moves to .5 first, so
+                // each older file is overwritten before it is shifted.
+                if (File.Exists(log) && new FileInfo(log).Length > 1_048_576) { for (int i = 4; i >= 1; i--) if (File.Exists(log + "." + i)) File.Move(log + "." + i, log + "." + (i + 1), true); File.Move(log, log + ".1", true); }
+                File.AppendAllText(log, $"{Stamp} | chat={Chat} | {message}\r\n", Encoding.UTF8);
+            }
         }
         catch
         {

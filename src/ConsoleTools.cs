@@ -26,8 +26,8 @@ internal static class ConsoleTools
         // on exit; failures are ignored.
         try
         {
-            var output = new StreamWriter(Console.OpenStandardOutput(), Encoding.UTF8) { AutoFlush = true };
-            var error = new StreamWriter(Console.OpenStandardError(), Encoding.UTF8) { AutoFlush = true };
+            var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
+            var error = new StreamWriter(Console.OpenStandardError(), new UTF8Encoding(false)) { AutoFlush = true };
             Console.SetOut(output);
             Console.SetError(error);
             Console.OutputEncoding = Encoding.UTF8;

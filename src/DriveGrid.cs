@@ -194,7 +194,7 @@ internal sealed class DriveGrid : DataGridView
             Multiline = true,
             ReadOnly = true,
             ScrollBars = ScrollBars.Both,
-            Text = string.Join("\r\n\r\n", Columns.Cast<DataGridViewColumn>().Select(c => $"{c.HeaderText}: {row.Cells[c.Index].Value}"))
+            Text = string.Join("\r\n\r\n", Columns.Cast<DataGridViewColumn>().Select(c => $"{c.Tag as string ?? c.HeaderText}: {row.Cells[c.Index].Value}"))
         });
         d.ShowDialog(this);
     }

@@ -94,6 +94,6 @@ internal static class RestartManagerService
             }
             return values.OrderBy(b => b.Name).ThenBy(b => b.ProcessId).ToList();
         }
-        finally { if (session != 0) RmEndSession(session); }
+        finally { RmEndSession(session); }
     }
 }
